@@ -47,6 +47,48 @@ namespace JALVINO.Server
     }
 
     /// <summary>
+    /// Keeps the connected sessions and the client keys
+    /// </summary>
+    public class ClientsManage : IClientsStorage
+    {
+        ConcurrentDictionary<string, Protobuf.ProtobufAppSession> _sessions = new();
+
+        /// <summary>
+        /// The session id of each client key
+        /// </summary>
+        ConcurrentDictionary<string, string> _clientKeys = new();
+
+        public string GetSessionId(string key)
+        {
+            _clientKeys.TryGetValue(key, out var sessionId);
+            return sessionId;
+        }
+
+        public bool CheckSession(string session)
+        {
+            return _sessions.ContainsKey(session);
+        }
+
+        public void Connected(Protobuf.ProtobufAppSession clientSession)
+        {
+            _sessions[clientSession.SessionID] = clientSession;
+        }
+
+        public void DisConnected(Protobuf.ProtobufAppSession clientSession)
+        {
+            _sessions.TryRemove(clientSession.SessionID, out _);
+        }
+
+        public string SetClientKey(Protobuf.ProtobufAppSession clientSession, string clientKey)
+        {
+            if (string.IsNullOrEmpty(clientKey))
+                clientKey = clientSession.SessionID;
+            _clientKeys[clientKey] = clientSession.SessionID;
+            return clientKey;
+        }
+    }
+
+    /// <summary>
     /// 客户端连接时的处理委托
     /// </summary>
     public delegate void OnClientConnected(Protobuf.ProtobufAppSession clientSession);

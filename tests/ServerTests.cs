@@ -1,0 +1,73 @@
+using Google.Protobuf;
+using JALVINO.Server;
+using JALVINO.Server.Protobuf;
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+public class ServerTests
+{
+    ProtobufAppServer _server = new ProtobufAppServer();
+
+    ClientsManage _clients = new ClientsManage();
+
+    StringWriter _output = new StringWriter();
+
+    public ServerTests()
+    {
+        Program.Join(_server, _clients, TextWriter.Synchronized(_output));
+        _server.Start(0);
+    }
+
+    [Fact]
+    public void RegistersKeysUntilDisconnected()
+    {
+        var closed = new ManualResetEventSlim();
+        _server.SessionClosed += session => closed.Set();
+        var sessionId = new TestClient(_server.Port).Register("");
+        Assert.Equal(sessionId, _clients.GetSessionId(sessionId));
+        var alice = new TestClient(_server.Port);
+        Assert.Equal("alice", alice.Register("alice"));
+        Assert.Contains("client alice connected", _output.ToString());
+        var lines = new StringWriter();
+        Program.HandleLine(_server, _clients, "nobody hi", lines);
+        alice.Dispose();
+        Assert.True(closed.Wait(5000));
+        Program.HandleLine(_server, _clients, "alice hi", lines);
+        Assert.Equal("no client nobody\nno client alice\n", lines.ToString());
+    }
+}
+
+class TestClient : IDisposable
+{
+    TcpClient _client = new TcpClient();
+
+    public TestClient(int port)
+    {
+        _client.Connect(IPAddress.Loopback, port);
+    }
+
+    public void Send(DefeatMessage message)
+    {
+        message.WriteDelimitedTo(_client.GetStream());
+    }
+
+    public DefeatMessage Read()
+    {
+        return DefeatMessage.Parser.ParseDelimitedFrom(_client.GetStream());
+    }
+
+    public string Register(string key)
+    {
+        Send(new DefeatMessage { CallMessage = new CallMessage { Content = key } });
+        return Read().BackMessage.Content;
+    }
+
+    public void Dispose()
+    {
+        _client.Close();
+    }
+}
