@@ -1,11 +1,15 @@
 using Google.Protobuf;
+using JALVINO.BCP;
 using JALVINO.Server;
+using JALVINO.Server.Channel;
 using JALVINO.Server.Protobuf;
+using Newtonsoft.Json;
 using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 public class ServerTests
@@ -39,6 +43,27 @@ public class ServerTests
         Program.HandleLine(_server, _clients, "alice hi", lines);
         Assert.Equal("no client nobody\nno client alice\n", lines.ToString());
     }
+
+    [Fact]
+    public void BackwardCallReturnsOnlyTheMatchingReply()
+    {
+        var alice = new TestClient(_server.Port);
+        alice.Register("alice");
+        Task.Run(() => { var request = alice.ReadRequest(); alice.Reply(request.Id, "alice", "re " + request.RequestData); });
+        var lines = new StringWriter();
+        Program.HandleLine(_server, _clients, "alice hello", lines);
+        Assert.Equal("re hello\n", lines.ToString());
+
+        var timeouts = 0;
+        var session = _server.GetSessionByID(_clients.GetSessionId("alice"));
+        using (var factory = new BackwardChannelFactory<string>(session, new BackwardRequest { ClientId = "alice" }, 500))
+        {
+            factory.OnTimeOut += (sender, e) => timeouts++;
+            Task.Run(() => { var request = alice.ReadRequest(); alice.Reply("other", "alice", "x"); alice.Reply(request.Id, "bob", "x"); });
+            Assert.Equal("", factory.BackwardInvoke().Result);
+        }
+        Assert.Equal(1, timeouts);
+    }
 }
 
 class TestClient : IDisposable
@@ -64,6 +89,17 @@ class TestClient : IDisposable
     {
         Send(new DefeatMessage { CallMessage = new CallMessage { Content = key } });
         return Read().BackMessage.Content;
+    }
+
+    public BackwardRequest ReadRequest()
+    {
+        return JsonConvert.DeserializeObject<BackwardRequest>(Read().CallMessage.Content);
+    }
+
+    public void Reply(string replyId, string clientId, string data)
+    {
+        var response = new BackwardResponse { ReplyId = replyId, ClientId = clientId, ResponseData = data };
+        Send(new DefeatMessage { Type = DefeatMessage.Types.Type.BackMessage, BackMessage = new BackMessage { Content = JsonConvert.SerializeObject(response) } });
     }
 
     public void Dispose()

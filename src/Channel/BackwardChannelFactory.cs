@@ -55,6 +55,7 @@ namespace JALVINO.Server.Channel
             Request = request;
             resetEvent = new AutoResetEvent(false);
             _timeout = timeout;
+            _clientSession.AppServer.NewRequestReceived += AppServer_NewRequestReceived;
         }
 
         /// <summary>
@@ -108,6 +109,7 @@ namespace JALVINO.Server.Channel
                         }
                         _clientResponseString = response.ResponseData;
                         System.Diagnostics.Debug.WriteLine("3 thread id:" + Thread.CurrentThread.ManagedThreadId);
+                        timeout = false;
                         resetEvent.Set();
                         #endregion
                         break;
@@ -144,21 +146,19 @@ namespace JALVINO.Server.Channel
             // AutoResetEvent stays signalled anyway, so skipping only avoids a needless wait.
             if (string.IsNullOrEmpty(_clientResponseString))
                 resetEvent.WaitOne(_timeout);
-            // An empty or whitespace reply and an elapsed wait both yield "", so callers cannot
-            // tell them apart; OnTimeOut is not raised on that path.
+            // timeout stays true until a matching reply clears it, so OnTimeOut tells an elapsed
+            // wait apart from an empty or whitespace reply; both yield "".
+            if (timeout)
+            {
+                if (OnTimeOut != null)
+                    OnTimeOut(this, new EventArgs());
+            }
             if (string.IsNullOrWhiteSpace(_clientResponseString))
             {
                 return "";
             }
             else
             {
-                // timeout starts true and only BackwardResponseReceived clears it, so a reply
-                // delivered through AppServer_NewRequestReceived still raises OnTimeOut here.
-                if (timeout)
-                {
-                    if (OnTimeOut != null)
-                        OnTimeOut(this, new EventArgs());
-                }
                 return _clientResponseString;
             }
         }
@@ -166,8 +166,7 @@ namespace JALVINO.Server.Channel
         #region IDisposable Support
         public void Dispose()
         {
-            // Removing a handler that was never added has no effect, so this is harmless when the
-            // handler was not registered.
+            // Removes the handler that the constructor added.
             _clientSession.AppServer.NewRequestReceived -= AppServer_NewRequestReceived;
             if (_commTask != null)
             {
