@@ -31,7 +31,8 @@ public class ServerTests
     {
         var closed = new ManualResetEventSlim();
         _server.SessionClosed += session => closed.Set();
-        var sessionId = new TestClient(_server.Port).Register("");
+        var anonymous = new TestClient(_server.Port);
+        var sessionId = anonymous.Register("");
         Assert.Equal(sessionId, _clients.GetSessionId(sessionId));
         var alice = new TestClient(_server.Port);
         Assert.Equal("alice", alice.Register("alice"));
@@ -42,6 +43,7 @@ public class ServerTests
         Assert.True(closed.Wait(5000));
         Program.HandleLine(_server, _clients, "alice hi", lines);
         Assert.Equal("no client nobody\nno client alice\n", lines.ToString());
+        anonymous.Dispose();
     }
 
     [Fact]
