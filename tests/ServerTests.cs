@@ -61,8 +61,10 @@ public class ServerTests
         using (var factory = new BackwardChannelFactory<string>(session, new BackwardRequest { ClientId = "alice" }, 500))
         {
             factory.OnTimeOut += (sender, e) => timeouts++;
+            var call = factory.BackwardInvoke();
+            Assert.False(call.IsCompleted);
             Task.Run(() => { var request = alice.ReadRequest(); alice.Reply("other", "alice", "x"); alice.Reply(request.Id, "bob", "x"); });
-            Assert.Equal("", factory.BackwardInvoke().Result);
+            Assert.Equal("", call.Result);
         }
         Assert.Equal(1, timeouts);
     }

@@ -127,9 +127,9 @@ namespace JALVINO.Server.Channel
             System.Diagnostics.Debug.WriteLine("1 thread id:" + Thread.CurrentThread.ManagedThreadId);
             //创建异步调用
             _commTask = new Task<string>(Invoke);
-            // RunSynchronously runs Invoke on the calling thread, so the await below finds a
-            // finished task and the caller is blocked for up to _timeout milliseconds.
-            _commTask.RunSynchronously();
+            // Start runs Invoke on a thread-pool thread, so the caller is not blocked while it
+            // waits up to _timeout milliseconds for the reply.
+            _commTask.Start();
             return await _commTask;
         }
 
@@ -166,8 +166,9 @@ namespace JALVINO.Server.Channel
         #region IDisposable Support
         public void Dispose()
         {
-            // Removes the handler that the constructor added.
+            // Removes the handler that the constructor added and releases the wait handle.
             _clientSession.AppServer.NewRequestReceived -= AppServer_NewRequestReceived;
+            resetEvent.Dispose();
             if (_commTask != null)
             {
                 _commTask.Dispose();
