@@ -45,7 +45,7 @@ namespace JALVINO.Server.Channel
         /// <summary>
         /// 是否超时
         /// </summary>
-        bool timeout = true;
+        bool _timedOut = true;
         /// <summary>
         /// timeout is in milliseconds; the default is 10 seconds.
         /// </summary>
@@ -71,7 +71,7 @@ namespace JALVINO.Server.Channel
         {
             _clientResponseString = response.ResponseData;
             System.Diagnostics.Debug.WriteLine("3 thread id:" + Thread.CurrentThread.ManagedThreadId);
-            timeout = false;
+            _timedOut = false;
             resetEvent.Set();
         }
 
@@ -109,7 +109,7 @@ namespace JALVINO.Server.Channel
                         }
                         _clientResponseString = response.ResponseData;
                         System.Diagnostics.Debug.WriteLine("3 thread id:" + Thread.CurrentThread.ManagedThreadId);
-                        timeout = false;
+                        _timedOut = false;
                         resetEvent.Set();
                         #endregion
                         break;
@@ -146,9 +146,9 @@ namespace JALVINO.Server.Channel
             // AutoResetEvent stays signalled anyway, so skipping only avoids a needless wait.
             if (string.IsNullOrEmpty(_clientResponseString))
                 resetEvent.WaitOne(_timeout);
-            // timeout stays true until a matching reply clears it, so OnTimeOut tells an elapsed
+            // _timedOut stays true until a matching reply clears it, so OnTimeOut tells an elapsed
             // wait apart from an empty or whitespace reply; both yield "".
-            if (timeout)
+            if (_timedOut)
             {
                 if (OnTimeOut != null)
                     OnTimeOut(this, new EventArgs());
